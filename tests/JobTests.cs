@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using IDEA.Databases.Backup;
 using Xunit;
 
@@ -21,7 +20,7 @@ namespace IDEA.Databases.Backup.Tests
         {
             Root($"CREATE DATABASE {db}; CREATE TABLE {db}.items (id INT PRIMARY KEY, name VARCHAR(50));" +
                  $"INSERT INTO {db}.items VALUES (1, 'apple'), (2, 'Äpfel');" +
-                 $"CREATE USER '{db}'@'localhost' IDENTIFIED BY 'se\"cret\\\\'; GRANT ALL ON *.* TO '{db}'@'localhost';");
+                 $"CREATE USER '{db}'@'localhost' IDENTIFIED BY '{Password.Replace("\\", "\\\\")}'; GRANT ALL ON *.* TO '{db}'@'localhost';");
         }
 
         public void Dispose()
@@ -65,11 +64,12 @@ namespace IDEA.Databases.Backup.Tests
             DatabaseBackup.Backup(db, plain, new DatabaseBackupOptions());
             DatabaseBackup.Backup(db, full, new DatabaseBackupOptions { IncludeDBStructure = true, SkipComments = true });
 
-            var plainText = File.ReadAllText(plain);
-            Assert.DoesNotContain("CREATE DATABASE", plainText);
-            Assert.Contains(File.ReadAllLines(plain), l => l.StartsWith("-- "));
-            Assert.Contains($"CREATE DATABASE /*!32312 IF NOT EXISTS*/ `{db}`", File.ReadAllText(full));
-            Assert.DoesNotContain(File.ReadAllLines(full), l => l.StartsWith("-- "));
+            var plainLines = File.ReadAllLines(plain);
+            var fullLines = File.ReadAllLines(full);
+            Assert.DoesNotContain(plainLines, l => l.Contains("CREATE DATABASE"));
+            Assert.Contains(plainLines, l => l.StartsWith("-- "));
+            Assert.Contains(fullLines, l => l.Contains($"CREATE DATABASE /*!32312 IF NOT EXISTS*/ `{db}`"));
+            Assert.DoesNotContain(fullLines, l => l.StartsWith("-- "));
         }
 
         [Fact]

@@ -16,7 +16,7 @@ namespace IDEA.Databases.Backup
             var fileName = Path.GetFileName(path);
             // The dump goes to a GUID-prefixed file in the same directory, because the final file
             // at path must be written with the header and footer around it.
-            var tempBackupPath = Path.Combine(path.Replace(fileName, ""), $"{Guid.NewGuid()}_{fileName}");
+            var tempBackupPath = Path.Combine(Path.GetDirectoryName(path), $"{Guid.NewGuid()}_{fileName}");
 
             // append static default builder args for running mysqldump.exe.
             mySqlArgumentBuilder.Append("-uroot ");
@@ -70,18 +70,19 @@ namespace IDEA.Databases.Backup
             // wait for complete process
             p.WaitForExit();
 
+            // This runs only after the dump process has exited, so the temporary file is complete
+            // when read. It is read before path is opened, so a dump that wrote no file leaves an
+            // existing backup at path as it was.
+            var temporaryBackupReadAllLines = File.ReadAllLines(tempBackupPath);
+
             // CreateText overwrites any existing file at path.
-            var backupFile = File.CreateText(path);
+            using var backupFile = File.CreateText(path);
             
             // Unique and foreign key checks are disabled so tables and rows can load in dump
             // order, whatever references they hold. The previous values are saved first.
             backupFile.WriteLine("SET @OLD_UNIQUE_CHECKS =@@UNIQUE_CHECKS, UNIQUE_CHECKS = 0;");
             backupFile.WriteLine("SET @OLD_FOREIGN_KEY_CHECKS =@@FOREIGN_KEY_CHECKS, FOREIGN_KEY_CHECKS = 0;");
             backupFile.WriteLine("SET @OLD_SQL_MODE =@@SQL_MODE, SQL_MODE = 'ONLY_FULL_GROUP_BY,STRICT_TRANS_TABLES,NO_ZERO_IN_DATE,NO_ZERO_DATE,ERROR_FOR_DIVISION_BY_ZERO,NO_ENGINE_SUBSTITUTION';");
-
-            // This runs only after the dump process has exited, so the temporary file is complete
-            // when read.
-            var temporaryBackupReadAllLines = File.ReadAllLines(tempBackupPath);
 
             foreach (var line in temporaryBackupReadAllLines)
             {

@@ -54,6 +54,13 @@ namespace IDEA.Databases.Backup.Tests
             Assert.Equal(new[] { "SET SQL_MODE=@OLD_SQL_MODE;", "SET FOREIGN_KEY_CHECKS=@OLD_FOREIGN_KEY_CHECKS;", "SET UNIQUE_CHECKS=@OLD_UNIQUE_CHECKS;" }, lines[^3..]);
             Assert.Contains("(1,'apple'),\n(2,'Äpfel');", string.Join("\n", lines));
             Assert.Equal(new[] { path }, Directory.GetFiles(dir));
+
+            // A dump that writes no file, here because the GUID prefix makes its name too long,
+            // must leave the existing backup at the path as it was.
+            var longPath = Path.Combine(dir, new string('b', 226) + ".sql");
+            File.WriteAllText(longPath, "old");
+            Assert.ThrowsAny<IOException>(() => DatabaseBackup.Backup(db, longPath, new DatabaseBackupOptions()));
+            Assert.Equal("old", File.ReadAllText(longPath));
         }
 
         [Fact]

@@ -152,7 +152,7 @@ namespace IDEA.Databases.Backup
         {
             Process p = new Process();
             p.StartInfo.FileName = "mysql.exe";
-            p.StartInfo.Arguments = $"-u{QuoteArgument(username)} -p{QuoteArgument(password)} {QuoteArgument(dbName)}";
+            p.StartInfo.Arguments = $"-u{QuoteArgument(username)} --password={QuoteArgument(password)} {QuoteArgument(dbName)}";
             p.StartInfo.UseShellExecute = false;
             p.StartInfo.RedirectStandardInput = true;
             p.StartInfo.RedirectStandardOutput = true;

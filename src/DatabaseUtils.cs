@@ -43,7 +43,7 @@ namespace IDEA.Databases.Backup
             Process BackupSQL = new Process();
             BackupSQL.StartInfo.FileName = "mysql.exe";
             BackupSQL.StartInfo.ArgumentList.Add("-u" + username);
-            BackupSQL.StartInfo.ArgumentList.Add("-p" + password);
+            BackupSQL.StartInfo.ArgumentList.Add("--password=" + password);
             if (!string.IsNullOrEmpty(dbName))
                 BackupSQL.StartInfo.ArgumentList.Add(dbName);
             BackupSQL.StartInfo.UseShellExecute = false;

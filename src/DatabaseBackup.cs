@@ -10,7 +10,7 @@ namespace IDEA.Databases.Backup
         public static void Backup(string dbName, string path, DatabaseBackupOptions options)
         {
             var mySqlArgumentBuilder = new StringBuilder();
-            var p = new Process();
+            using var p = new Process();
 
             // gets file name and directory from given path
             var fileName = Path.GetFileName(path);
@@ -115,7 +115,7 @@ namespace IDEA.Databases.Backup
 
         private static void UploadData(string username, string password, string dbName, string path, bool hideConsoleWindow = true)
         {
-            Process p = new Process()
+            using Process p = new Process()
             {
                 StartInfo = {
                 FileName = "mysql.exe",
@@ -135,7 +135,7 @@ namespace IDEA.Databases.Backup
         public static void RunMySqlProcess(string username, string password, string dbName, string content, bool hideConsoleWindow = true)
         {
             // Initialize mysql process.
-            Process p = InitializeMySqlProcess(username, password, dbName, hideConsoleWindow);
+            using Process p = InitializeMySqlProcess(username, password, dbName, hideConsoleWindow);
 
             // Write query/file to the standart input.
             p.StandardInput.Write(content);

@@ -13,7 +13,7 @@ namespace IDEA.Databases.Backup
         /// <param name="filename"></param>
         public static string Backup(string dbName, string filename)
         {
-            Process BackupSQL = new Process();
+            using Process BackupSQL = new Process();
             BackupSQL.StartInfo.FileName = "mysqldump.exe";
             // ArgumentList passes each entry as a separate argument, so no quoting of values is
             // done here.
@@ -28,7 +28,7 @@ namespace IDEA.Databases.Backup
             BackupSQL.StartInfo.UseShellExecute = false;
             BackupSQL.StartInfo.RedirectStandardInput = true;
             BackupSQL.StartInfo.RedirectStandardOutput = true;
-            BackupSQL.StartInfo.RedirectStandardError = true;
+            BackupSQL.StartInfo.RedirectStandardError = false;
             BackupSQL.Start();
             string output = BackupSQL.StandardOutput.ReadToEnd();
             return output;
@@ -40,7 +40,7 @@ namespace IDEA.Databases.Backup
         /// </summary>
         public static string Restore(string username, string password, string dbName, string path)
         {
-            Process BackupSQL = new Process();
+            using Process BackupSQL = new Process();
             BackupSQL.StartInfo.FileName = "mysql.exe";
             BackupSQL.StartInfo.ArgumentList.Add("-u" + username);
             BackupSQL.StartInfo.ArgumentList.Add("--password=" + password);

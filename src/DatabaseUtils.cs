@@ -40,29 +40,29 @@ namespace IDEA.Databases.Backup
         /// </summary>
         public static string Restore(string username, string password, string dbName, string path)
         {
-            using Process BackupSQL = new Process();
-            BackupSQL.StartInfo.FileName = "mysql.exe";
-            BackupSQL.StartInfo.ArgumentList.Add("-u" + username);
-            BackupSQL.StartInfo.ArgumentList.Add("--password=" + password);
+            using Process RestoreSQL = new Process();
+            RestoreSQL.StartInfo.FileName = "mysql.exe";
+            RestoreSQL.StartInfo.ArgumentList.Add("-u" + username);
+            RestoreSQL.StartInfo.ArgumentList.Add("--password=" + password);
             if (!string.IsNullOrEmpty(dbName))
-                BackupSQL.StartInfo.ArgumentList.Add(dbName);
-            BackupSQL.StartInfo.UseShellExecute = false;
-            BackupSQL.StartInfo.RedirectStandardInput = true;
-            BackupSQL.StartInfo.RedirectStandardOutput = true;
-            BackupSQL.StartInfo.RedirectStandardError = false;
-            BackupSQL.Start();
+                RestoreSQL.StartInfo.ArgumentList.Add(dbName);
+            RestoreSQL.StartInfo.UseShellExecute = false;
+            RestoreSQL.StartInfo.RedirectStandardInput = true;
+            RestoreSQL.StartInfo.RedirectStandardOutput = true;
+            RestoreSQL.StartInfo.RedirectStandardError = false;
+            RestoreSQL.Start();
 
             // The whole script is read into memory and written in one call.
             using (StreamReader reader = new StreamReader(path))
             {
-                BackupSQL.StandardInput.Write(reader.ReadToEnd());
-                BackupSQL.StandardInput.Flush();
+                RestoreSQL.StandardInput.Write(reader.ReadToEnd());
+                RestoreSQL.StandardInput.Flush();
             }
             // Closing standard input signals end of script to mysql; without it mysql keeps
             // waiting for input and WaitForExit never returns.
-            BackupSQL.StandardInput.Close();
-            BackupSQL.WaitForExit();
-            return BackupSQL.StandardOutput.ReadToEnd();
+            RestoreSQL.StandardInput.Close();
+            RestoreSQL.WaitForExit();
+            return RestoreSQL.StandardOutput.ReadToEnd();
         }
     }
 }

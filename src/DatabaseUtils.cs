@@ -30,8 +30,7 @@ namespace IDEA.Databases.Backup
             BackupSQL.StartInfo.RedirectStandardOutput = true;
             BackupSQL.StartInfo.RedirectStandardError = false;
             BackupSQL.Start();
-            string output = BackupSQL.StandardOutput.ReadToEnd();
-            return output;
+            return BackupSQL.StandardOutput.ReadToEnd();
 
         }
 
